@@ -56,7 +56,7 @@ namespace Uninstall
                 var tempDir = args[1];
                 if (Directory.Exists(Path.Combine(tempDir, "Packages")))
                 {
-                    var virtFolders = Directory.GetDirectories(tempDir + "\\Packages");
+                    var virtFolders = Directory.GetDirectories(Path.Combine(tempDir, "Packages"));
 
                     Thread.Sleep(4 * 1024);
                     foreach (var f in virtFolders)
@@ -128,7 +128,7 @@ namespace Uninstall
                             foreach (var fname in existFiles)
                             {
                                 var relative = fname.Substring(index);
-                                if (!relative.StartsWith("Logs\\") && !fileList.Contains(relative))
+                                if (!relative.StartsWith("Logs" + Path.DirectorySeparatorChar) && !fileList.Contains(relative))
                                 {
                                     unnecessariyFiles.Add(fname);
                                 }
@@ -185,7 +185,7 @@ namespace Uninstall
                     {
                         try
                         {
-                            if (!f.EndsWith("\\Uninstall.exe"))
+                            if (!f.EndsWith(Path.DirectorySeparatorChar + "Uninstall.exe"))
                                 File.Delete(f);
                         }
                         catch { }
