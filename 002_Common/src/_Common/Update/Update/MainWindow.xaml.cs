@@ -11,6 +11,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Update.Properties;
+using Uninstall;
 
 namespace Update {
     public partial class MainWindow : Window {
