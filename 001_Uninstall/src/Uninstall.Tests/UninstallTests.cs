@@ -78,6 +78,19 @@ namespace Uninstall.Tests
         }
 
         [Fact]
+        public void ClearTmpKeepsTmpDirWhenAPackageFolderCannotBeMoved()
+        {
+            var tmpDir = Path.Combine(root, "~EBI~Tmp");
+            var newFile = Path.Combine(tmpDir, "Packages", "Web", "Web", "index.html");
+            Write(newFile, "new");
+            Write(Path.Combine(appDir, "Web"), "a file where the package's folder goes");
+
+            RunUninstall("/clear_tmp", tmpDir);
+
+            Assert.True(File.Exists(newFile));
+        }
+
+        [Fact]
         public void UninstallRemovesAppFolderEntriesAndConfiguration()
         {
             Write(Path.Combine(appDir, "EnterpriseBI.dll"), "app");

@@ -59,6 +59,7 @@ namespace Uninstall
                     var virtFolders = Directory.GetDirectories(Path.Combine(tempDir, "Packages"));
 
                     Thread.Sleep(4 * 1024);
+                    var allMoved = true;
                     foreach (var f in virtFolders)
                     {
                         foreach (var d in Directory.GetDirectories(f))
@@ -74,7 +75,7 @@ namespace Uninstall
                             }
                             catch (Exception ex)
                             {
-
+                                allMoved = false;
                             }
                         }
                         foreach (var fn in Directory.GetFiles(f))
@@ -91,7 +92,7 @@ namespace Uninstall
                             }
                             catch (Exception ex)
                             {
-
+                                allMoved = false;
                             }
                         }
                     }
@@ -99,7 +100,7 @@ namespace Uninstall
                     {
                         GrantDirAccess(appDir, FileSystemRights.ReadAndExecute);
                         GrantDirAccess(Path.Combine(appDir, "Logs"), FileSystemRights.FullControl);
-                        GrantFileAccess(Path.Combine(appDir, "EnterpriseBI.FennotraApp"), FileSystemRights.FullControl);
+                        GrantFileAccess(Path.Combine(appDir, "EnterpriseBI.FennotraApp"), FileSystemRights.ReadAndExecute);
                     }
                     catch (Exception ex)
                     {
@@ -107,7 +108,7 @@ namespace Uninstall
                     }
                     try
                     {
-                        if (Directory.Exists(tempDir))
+                        if (allMoved && Directory.Exists(tempDir))
                             Directory.Delete(tempDir, true);
                     }
                     catch (Exception ex)
