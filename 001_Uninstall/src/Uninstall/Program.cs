@@ -14,7 +14,7 @@ namespace Uninstall
 {
     class Program
     {
-        const string APPLICAION = "EnterpriseBI";
+        const string APPLICATION = "EnterpriseBI";
         const string JONASAPP = "Enterprise BI";
         const string DISPLAY_NAME = "Fennotra EnterpriseBI";
         const int HWND_BROADCAST = 0xffff;
@@ -46,8 +46,8 @@ namespace Uninstall
                     }
                 }
 
-                if (appPaths.ContainsKey(APPLICAION))
-                    appDir = appPaths[APPLICAION];
+                if (appPaths.ContainsKey(APPLICATION))
+                    appDir = appPaths[APPLICATION];
             }
 
             var shortcutName = "Enterprise BI.lnk";
@@ -56,11 +56,11 @@ namespace Uninstall
                 var tempDir = args[1];
                 if (Directory.Exists(Path.Combine(tempDir, "Packages")))
                 {
-                    var virtFolders = Directory.GetDirectories(Path.Combine(tempDir, "Packages"));
+                    var packageFolders = Directory.GetDirectories(Path.Combine(tempDir, "Packages"));
 
                     Thread.Sleep(4 * 1024);
                     var allMoved = true;
-                    foreach (var f in virtFolders)
+                    foreach (var f in packageFolders)
                     {
                         foreach (var d in Directory.GetDirectories(f))
                         {
@@ -123,7 +123,7 @@ namespace Uninstall
                         {
                             var fileList = File.ReadAllLines(repoPath).ToList();
                             fileList.AddRange(new[] { "7zDec.exe", "Uninstall.exe", "Update.exe", "_repository.list", shortcutName });
-                            var unnecessariyFiles = new List<string>();
+                            var unnecessaryFiles = new List<string>();
                             var existFiles = Directory.GetFiles(appDir, "*.*", SearchOption.AllDirectories);
                             var index = appDir.Length + 1;
                             foreach (var fname in existFiles)
@@ -131,11 +131,11 @@ namespace Uninstall
                                 var relative = fname.Substring(index);
                                 if (!relative.StartsWith("Logs" + Path.DirectorySeparatorChar) && !fileList.Contains(relative))
                                 {
-                                    unnecessariyFiles.Add(fname);
+                                    unnecessaryFiles.Add(fname);
                                 }
                             }
 
-                            foreach (var fname in unnecessariyFiles)
+                            foreach (var fname in unnecessaryFiles)
                             {
                                 try
                                 {
@@ -209,9 +209,9 @@ namespace Uninstall
                         { }
                     }
 
-                    if (appPaths.ContainsKey(APPLICAION))
+                    if (appPaths.ContainsKey(APPLICATION))
                     {
-                        appPaths.Remove(APPLICAION);
+                        appPaths.Remove(APPLICATION);
                     }
 
                     var shortPath = GetShortPathName(Path.Combine(appDir, "Uninstall.exe"));

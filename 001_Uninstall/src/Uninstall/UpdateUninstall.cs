@@ -62,14 +62,14 @@ namespace Uninstall
 
         public void UpdateVersion(string version)
         {
-            string guidText = $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{_displayName}";
+            string uninstallKeyPath = $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{_displayName}";
 
             RegistryKey hRoot = Registry.LocalMachine;
 
-            RegistryKey hUKey = hRoot.OpenSubKey(guidText, true);
+            RegistryKey hUKey = hRoot.OpenSubKey(uninstallKeyPath, true);
             if (hUKey == null)
             {
-                hUKey = hRoot.CreateSubKey(guidText);
+                hUKey = hRoot.CreateSubKey(uninstallKeyPath);
                 hUKey.SetValue("DisplayVersion", version, RegistryValueKind.String);
                 hUKey.SetValue("DisplayIcon", @_appDir + @"\EnterpriseBI.FennotraApp", RegistryValueKind.String);
                 hUKey.SetValue(DISPLAY_NAME, _displayName, RegistryValueKind.String);

@@ -15,7 +15,7 @@ using Uninstall;
 
 namespace Update {
     public partial class MainWindow : Window {
-        private const string APPLICAION = "EnterpriseBI";
+        private const string APPLICATION = "EnterpriseBI";
         private const string DISPLAY_NAME = "Fennotra EnterpriseBI";
         private const string ENV_VAR_KEY = "FennotraWebApi";
         private const string DEFAULT_HOST_URL = "https://apps.vendor.example";
@@ -45,7 +45,7 @@ namespace Update {
             if (File.Exists(appPath) && File.Exists(appPath)) {
                 foreach (string line in File.ReadAllLines(appPath)) {
                     string[] contents = line.Split(new char[] { '=' }, 2);
-                    if (contents.Count() > 1 && contents[0].Trim() == APPLICAION) {
+                    if (contents.Count() > 1 && contents[0].Trim() == APPLICATION) {
                         AppDir = contents[1].Trim();
                         break;
                     }
@@ -106,7 +106,7 @@ namespace Update {
             bool success = true;
             if (!string.IsNullOrEmpty(RepoUrl) && updateList.Any()) {
                 string prefix = @"//./pipe/";
-                foreach (string pipeFullName in Directory.GetFiles(prefix, string.Format("FennotraBrowser_{0}_*", APPLICAION))) {
+                foreach (string pipeFullName in Directory.GetFiles(prefix, string.Format("FennotraBrowser_{0}_*", APPLICATION))) {
                     try {
                         string pipeName = pipeFullName.Substring(prefix.Length);
                         using (var client = new NamedPipeClientStream(@".", pipeName, PipeDirection.Out)) {
@@ -178,11 +178,11 @@ namespace Update {
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
-            string unInstallPat = AppDir + @"\Uninstall.exe";
-            if (File.Exists(unInstallPat)) {
+            string uninstallPath = AppDir + @"\Uninstall.exe";
+            if (File.Exists(uninstallPath)) {
                 string restarted = IsRestarted ? "/restart" : "";
                 string args = $"/clear_tmp \"{TmpDir}\" " + restarted;
-                StartProcess(unInstallPat, args, AppDir);
+                StartProcess(uninstallPath, args, AppDir);
             }
         }
 
