@@ -34,15 +34,12 @@ namespace Uninstall
             var cfgPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fennotra Software\\Applications.cfg");
             if (File.Exists(cfgPath))
             {
-                if (File.Exists(cfgPath))
+                foreach (var l in File.ReadAllLines(cfgPath))
                 {
-                    foreach (var l in File.ReadAllLines(cfgPath))
+                    var tokens = l.Split(new[] { '=' }, 2);
+                    if (tokens.Count() > 1)
                     {
-                        var tokens = l.Split(new[] { '=' }, 2);
-                        if (tokens.Count() > 1)
-                        {
-                            appPaths[tokens[0].Trim()] = tokens[1].Trim();
-                        }
+                        appPaths[tokens[0].Trim()] = tokens[1].Trim();
                     }
                 }
 

@@ -46,12 +46,12 @@ namespace Uninstall
 
                     foreach (string sName in aNames)
                     {
-                        RegistryKey oUninstallKey = hKey.OpenSubKey($@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{sName}");
+                        RegistryKey oUninstallKey = hKey.OpenSubKey($@"{UNINSTALL_KEY}\{sName}");
                         if (oUninstallKey != null)
                         {
                             if (oUninstallKey.GetValue(DISPLAY_NAME, "").ToString() == _displayName)
                             {
-                                list.Add($@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{sName}");
+                                list.Add($@"{UNINSTALL_KEY}\{sName}");
                             }
                         }
                     }
@@ -62,7 +62,7 @@ namespace Uninstall
 
         public void UpdateVersion(string version)
         {
-            string uninstallKeyPath = $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{_displayName}";
+            string uninstallKeyPath = $@"{UNINSTALL_KEY}\{_displayName}";
 
             RegistryKey hRoot = Registry.LocalMachine;
 
@@ -71,7 +71,7 @@ namespace Uninstall
             {
                 hUKey = hRoot.CreateSubKey(uninstallKeyPath);
                 hUKey.SetValue("DisplayVersion", version, RegistryValueKind.String);
-                hUKey.SetValue("DisplayIcon", @_appDir + @"\EnterpriseBI.FennotraApp", RegistryValueKind.String);
+                hUKey.SetValue("DisplayIcon", _appDir + @"\EnterpriseBI.FennotraApp", RegistryValueKind.String);
                 hUKey.SetValue(DISPLAY_NAME, _displayName, RegistryValueKind.String);
                 hUKey.SetValue("InstallDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), RegistryValueKind.String);
                 hUKey.SetValue("InstallLocation", _appDir, RegistryValueKind.String);

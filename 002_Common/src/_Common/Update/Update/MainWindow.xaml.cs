@@ -42,7 +42,7 @@ namespace Update {
             TmpDir = Path.Combine(Path.GetTempPath(), "~EBI~Tmp");
             LocalRepoList = new List<string>();
             string appPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Fennotra Software\Applications.cfg");
-            if (File.Exists(appPath) && File.Exists(appPath)) {
+            if (File.Exists(appPath)) {
                 foreach (string line in File.ReadAllLines(appPath)) {
                     string[] contents = line.Split(new char[] { '=' }, 2);
                     if (contents.Count() > 1 && contents[0].Trim() == APPLICATION) {
